@@ -21,11 +21,8 @@ using System.Windows.Media;
 using Application = System.Windows.Application;
 using Orientation = System.Windows.Controls.Orientation;
 using Button = System.Windows.Controls.Button;
-using ComboBox = System.Windows.Controls.ComboBox;
-using Label = System.Windows.Controls.Label;
 using MessageBox = System.Windows.MessageBox;
 using StackPanel = System.Windows.Controls.StackPanel;
-using TextBox = System.Windows.Controls.TextBox;
 class Setup
 {
     /// <summary>
@@ -266,7 +263,7 @@ class Setup
         ok.Click += delegate {
             // An exception from Install or Process.Start keeps the window open and shows the
             // message, so the user can close the running app and retry.
-            try { Install(desktop.IsChecked == true); Process.Start(Setup.app); win.Close(); }
+            try { Install(desktop.IsChecked == true); Process.Start(app); win.Close(); }
             catch (Exception ex) { MessageBox.Show("실행 중인 메이드룸을 종료하고 다시 시도해 주세요.\n" + ex.Message, "Maidroom"); }
         };
         // The remove button is added only when an executable is already installed.
