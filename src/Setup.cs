@@ -247,19 +247,19 @@ class Setup
         bool trial = Assembly.GetExecutingAssembly().GetManifestResourceNames().Contains("shop");
         using (Stream theme = Assembly.GetExecutingAssembly().GetManifestResourceStream("theme"))
             application.Resources.MergedDictionaries.Add((ResourceDictionary)XamlReader.Load(theme));
-        Window win = new Window { Title = "Maidroom 설치  ·  0.27", Width = 492, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterScreen, ResizeMode = ResizeMode.NoResize, Background = System.Windows.Media.Brushes.White, FontFamily = new System.Windows.Media.FontFamily("Malgun Gothic") }; win.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 247, 253));
+        Window win = new Window { Title = "Maidroom 설치  ·  0.27", Width = 492, SizeToContent = SizeToContent.Height, WindowStartupLocation = WindowStartupLocation.CenterScreen, ResizeMode = ResizeMode.NoResize, FontFamily = new FontFamily("Malgun Gothic") }; win.Background = new SolidColorBrush(Color.FromRgb(248, 247, 253));
         StackPanel p = new StackPanel { Margin = new Thickness(24) };
-        win.Content = new Border{Child=p, Margin=new Thickness(16), CornerRadius=new CornerRadius(18), Background=System.Windows.Media.Brushes.White};
+        win.Content = new Border{Child=p, Margin=new Thickness(16), CornerRadius=new CornerRadius(18), Background=Brushes.White};
         Style buttonStyle = (Style)XamlReader.Parse("<Style xmlns='http://schemas.microsoft.com/winfx/2006/xaml/presentation' TargetType='Button'><Setter Property='FontWeight' Value='SemiBold'/><Setter Property='Cursor' Value='Hand'/><Setter Property='Template'><Setter.Value><ControlTemplate TargetType='Button'><Border CornerRadius='10' Background='{TemplateBinding Background}' Padding='{TemplateBinding Padding}'><ContentPresenter HorizontalAlignment='Center' VerticalAlignment='Center'/></Border></ControlTemplate></Setter.Value></Setter><Style.Triggers><Trigger Property='IsMouseOver' Value='True'><Setter Property='Opacity' Value='0.8'/></Trigger></Style.Triggers></Style>"); win.Resources.Add(typeof(Button),buttonStyle);
-        var purple=new SolidColorBrush(System.Windows.Media.Color.FromRgb(103,59,202));
+        var purple=new SolidColorBrush(Color.FromRgb(103,59,202));
         p.Children.Add(new TextBlock { Text = "✦  Maidroom", FontWeight = FontWeights.Bold, Foreground=purple, FontSize = 24 });
         p.Children.Add(new TextBlock { Text = (trial ? "무료 체험  ·  리리와 함께 시작하세요." : "개발판  ·  메이드 5명을 모두 사용할 수 있어요.") + "\n\n설치 후 AI 연결에서 사용할 서비스를 선택하세요.\n기존 설정과 구매 코드는 유지됩니다.\n\n" + root, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0,14,0,18), FontSize=13, LineHeight=21 });
         // Checked by default on a fresh install, or on a reinstall when a desktop shortcut already
         // exists.
         CheckBox desktop = new CheckBox { Content = "바탕화면에 바로 가기 만들기", IsChecked = !File.Exists(app) || File.Exists(desk) }; p.Children.Add(desktop);
-        p.Children.Add(new TextBlock { Text = "제거 전 앱 설정에서 모든 AI 연결을 해제하고 브라우저에서 확장 프로그램을 삭제하세요.", TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,12,0,12), Foreground=System.Windows.Media.Brushes.DimGray });
+        p.Children.Add(new TextBlock { Text = "제거 전 앱 설정에서 모든 AI 연결을 해제하고 브라우저에서 확장 프로그램을 삭제하세요.", TextWrapping=TextWrapping.Wrap, Margin=new Thickness(0,12,0,12), Foreground=Brushes.DimGray });
         StackPanel row = new StackPanel { Orientation = Orientation.Horizontal }; p.Children.Add(row);
-        Button ok = new Button { Content = File.Exists(app) ? "다시 설치하고 실행" : "설치하고 실행", Background=purple, Foreground=System.Windows.Media.Brushes.White, Padding=new Thickness(16,10,16,10), BorderThickness=new Thickness(0) }; row.Children.Add(ok);
+        Button ok = new Button { Content = File.Exists(app) ? "다시 설치하고 실행" : "설치하고 실행", Background=purple, Foreground=Brushes.White, Padding=new Thickness(16,10,16,10), BorderThickness=new Thickness(0) }; row.Children.Add(ok);
         ok.Click += delegate {
             // An exception from Install or Process.Start keeps the window open and shows the
             // message, so the user can close the running app and retry.
@@ -269,7 +269,7 @@ class Setup
         // The remove button is added only when an executable is already installed.
         if (File.Exists(app))
         {
-            Button rm = new Button { Content = "앱 제거", Background=new SolidColorBrush(System.Windows.Media.Color.FromRgb(245,240,253)), Foreground=purple, Margin = new Thickness(12,0,0,0), Padding=new Thickness(14,8,14,8) }; row.Children.Add(rm);
+            Button rm = new Button { Content = "앱 제거", Background=new SolidColorBrush(Color.FromRgb(245,240,253)), Foreground=purple, Margin = new Thickness(12,0,0,0), Padding=new Thickness(14,8,14,8) }; row.Children.Add(rm);
             rm.Click += delegate {
                 if (MessageBox.Show("메이드룸 실행 파일과 바로 가기를 제거할까요?", "Maidroom", MessageBoxButton.YesNo) != MessageBoxResult.Yes) return;
                 try { Remove(); win.Close(); }
